@@ -1,0 +1,21 @@
+using System.Drawing.Drawing2D;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using Microsoft.Win32;
+namespace EvnoNo.Launcher
+{
+    internal static class LauncherConfig
+    {
+        public const string ServerName = "ETERNAL MU";
+        public const string Subtitle = "Season 1 • 80x EXP • 50% Drop";
+
+        public const string WebsiteUrl = "https://game-server.example/";
+        public const string DiscordUrl = "https://discord.gg/example";
+
+        public const string GameExe = "main.exe";
+        public const string LauncherMutexName = "EvnoNo_Launcher_7F3A9C21";
+
+        public const string StatusHost = "203.0.113.10";
+        public const int StatusPort = 44405;
+    }
+}
