@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Windows.Forms;
@@ -15,7 +16,7 @@ namespace EvnoNo.Launcher
         public const string GameExe = "main.exe";
         public const string LauncherMutexName = "EvnoNo_Launcher_7F3A9C21";
 
-        public const string StatusHost = "203.0.113.10";
+        public static readonly string StatusHost = ConfigurationManager.AppSettings["StatusHost"] ?? "203.0.113.10";
         public const int StatusPort = 44405;
     }
 }

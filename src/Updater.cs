@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
@@ -12,8 +13,8 @@ namespace EvnoNo.Launcher
 {
     public class Updater
     {
-        private const string ManifestUrl = "http://game-server.example/downloads/update/manifest.txt";
-        private const string FilesUrl = "http://game-server.example/downloads/update/files/";
+        private static readonly string ManifestUrl = ConfigurationManager.AppSettings["ManifestUrl"] ?? "http://game-server.example/downloads/update/manifest.txt";
+        private static readonly string FilesUrl = ConfigurationManager.AppSettings["FilesUrl"] ?? "http://game-server.example/downloads/update/files/";
 
         public event Action<int, string> ProgressChanged;
 
