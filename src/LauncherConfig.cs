@@ -1,8 +1,4 @@
 using System.Configuration;
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Microsoft.Win32;
 namespace EvnoNo.Launcher
 {
     internal static class LauncherConfig

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Threading;
-using System.Security.Cryptography;
 namespace EvnoNo.Launcher
 {
     internal static class Program

@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using Microsoft.Win32;
-using System.Windows.Forms;
 namespace EvnoNo.Launcher
 {
     internal static class RegistryHelper
