@@ -15,14 +15,14 @@ namespace EvnoNo.Launcher
 
             LauncherMutex = new Mutex(
                 false,
-                "EvnoNo_Launcher_7F3A9C21",
+                LauncherConfig.LauncherMutexName,
                 out createdNew
             );
 
             bool slot1Created;
             Mutex slot1Mutex = new Mutex(
                 false,
-                "EvnoNo_Launcher_7F3A9C21_Client1",
+                LauncherConfig.LauncherMutexName + "_Client1",
                 out slot1Created
             );
 
@@ -37,7 +37,7 @@ namespace EvnoNo.Launcher
                 bool slot2Created;
                 Mutex slot2Mutex = new Mutex(
                     false,
-                    "EvnoNo_Launcher_7F3A9C21_Client2",
+                    LauncherConfig.LauncherMutexName + "_Client2",
                     out slot2Created
                 );
 
@@ -51,7 +51,7 @@ namespace EvnoNo.Launcher
 
                     MessageBox.Show(
                         "Maximum 2 Eternal MU clients are allowed.",
-                        "ETERNAL MU",
+                        LauncherConfig.ServerName,
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Information
                     );
