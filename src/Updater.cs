@@ -84,7 +84,7 @@ namespace EvnoNo.Launcher
                 string localPath = GetLocalPath(launcherFolder, file.FileName);
 
                 ReportProgress(
-                    (int)(((double)(i + 1) / (double)manifestFiles.Count) * 20.0),
+                    (int)(((double)(i + 1) / manifestFiles.Count) * 20.0),
                     "Checking " + file.FileName + "..."
                 );
 
@@ -143,7 +143,7 @@ namespace EvnoNo.Launcher
                     client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
                     {
                         double fileProgress = e.ProgressPercentage / 100.0;
-                        double totalProgress = ((double)currentFileIndex + fileProgress) / (double)totalFiles;
+                        double totalProgress = (currentFileIndex + fileProgress) / totalFiles;
 
                         int overallPercent = 20 + (int)(totalProgress * 80.0);
 
@@ -192,7 +192,7 @@ namespace EvnoNo.Launcher
                 }
 
                 ReportProgress(
-                    20 + (int)(((double)(i + 1) / (double)filesToDownload.Count) * 80.0),
+                    20 + (int)(((double)(i + 1) / filesToDownload.Count) * 80.0),
                     "Verifying " + file.FileName + "..."
                 );
 
